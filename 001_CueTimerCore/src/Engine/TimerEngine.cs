@@ -113,6 +113,8 @@ public sealed class TimerEngine : ITimerEngine
     {
         lock (_lock)
         {
+            // Fold the running span in, as Pause does, so Stopped keeps the elapsed time.
+            if (_stopwatch.IsRunning) _baseOffset += _stopwatch.Elapsed;
             _stopwatch.Stop();
             _status = TimerStatus.Stopped;
         }

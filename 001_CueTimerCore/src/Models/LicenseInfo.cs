@@ -26,3 +26,15 @@ public sealed record LicenseValidationResult(
     DateTime ExpiresAtUtc,
     string Message
 );
+
+public enum LicenseStatus
+{
+    NotActivated,
+    Valid,
+    Expired,
+    Invalid,
+    /// <summary>
+    /// Distinct from Invalid so the interface can report a modified cached license separately.
+    /// </summary>
+    Tampered
+}

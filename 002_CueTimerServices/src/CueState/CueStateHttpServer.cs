@@ -4,6 +4,7 @@ using CueTimer.Core.Interfaces;
 using CueTimer.Core.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace CueTimer.Services.CueState;

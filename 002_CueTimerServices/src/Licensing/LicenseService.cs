@@ -39,7 +39,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     {
         if (!File.Exists(_cachePath))
         {
-            Status = LicenseStatus.None;
+            Status = LicenseStatus.NotActivated;
             return;
         }
 
@@ -47,7 +47,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         {
             var json = await File.ReadAllTextAsync(_cachePath);
             var info = JsonSerializer.Deserialize<LicenseInfo>(json);
-            if (info is null) { Status = LicenseStatus.None; return; }
+            if (info is null) { Status = LicenseStatus.NotActivated; return; }
 
             // Signature check — reject tampered cache files before trusting any dates.
             if (!HmacEquals(info.Signature, ComputeSignature(info)))
@@ -58,14 +58,14 @@ public sealed class LicenseService : ILicenseService, IDisposable
             }
 
             CurrentLicense = info;
-            Status = info.IsExpired ? LicenseStatus.Expired : LicenseStatus.Active;
+            Status = info.IsExpired ? LicenseStatus.Expired : LicenseStatus.Valid;
             _logger.LogInformation("License loaded — status {Status}, {Days} days remaining",
                 Status, info.DaysRemaining);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not load license cache");
-            Status = LicenseStatus.None;
+            Status = LicenseStatus.NotActivated;
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
             await SaveAsync(info);
             CurrentLicense = info;
-            Status = LicenseStatus.Active;
+            Status = LicenseStatus.Valid;
 
             _logger.LogInformation("License activated, valid until {Expiry:u}", info.ExpiresAtUtc);
             return new LicenseValidationResult(true, info.ExpiresAtUtc, info.Message);
@@ -166,7 +166,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
         _logger.LogInformation("Re-validation failed (offline grace), keeping cached license");
         // Still consider the license active for now (local 30-day cache already clamps).
-        Status = LicenseStatus.Active;
+        Status = LicenseStatus.Valid;
         return false;
     }
 
@@ -183,7 +183,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         }
 
         CurrentLicense = null;
-        Status = LicenseStatus.None;
+        Status = LicenseStatus.NotActivated;
         _logger.LogInformation("License deactivated");
     }
 
