@@ -1,0 +1,20 @@
+// Tests share the process-wide XDG_CONFIG_HOME, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CueTimer.Tests;
+
+/// <summary>Points XDG_CONFIG_HOME (the application-data folder) at a fresh temporary folder.</summary>
+public sealed class TempConfigHome : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("cuetimer-test-").FullName;
+
+    public string AppFolder => Path.Combine(Root, "NextCue");
+
+    public TempConfigHome() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
