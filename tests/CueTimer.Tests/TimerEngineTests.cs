@@ -5,50 +5,53 @@ namespace CueTimer.Tests;
 
 public class TimerEngineTests
 {
-    private static TimerSnapshot WaitFor(TimerEngine engine, Func<TimerSnapshot, bool> condition)
+    // Awaits rather than sleeps, so the engine's timers keep the thread pool's few threads.
+    private static async Task<TimerSnapshot> WaitFor(TimerEngine engine, Func<TimerSnapshot, bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(3);
         while (DateTime.UtcNow < deadline)
         {
             var snapshot = engine.CurrentSnapshot;
             if (condition(snapshot)) return snapshot;
-            Thread.Sleep(10);
+            await Task.Delay(10);
         }
         throw new TimeoutException("The engine never published the expected snapshot.");
     }
 
     [Fact]
-    public void Countdown_runs_pauses_resumes_stops_and_changes_colour()
+    public async Task Countdown_runs_pauses_resumes_stops_and_changes_colour()
     {
         using var engine = new TimerEngine();
+        // Wide windows between the thresholds, so a busy machine's pauses can't skip a colour.
         var cue = new Cue
         {
             Name = "Opening",
-            Duration = TimeSpan.FromSeconds(2),
-            WarningThreshold = TimeSpan.FromSeconds(1.4),
-            CriticalThreshold = TimeSpan.FromSeconds(0.8)
+            Duration = TimeSpan.FromSeconds(10),
+            WarningThreshold = TimeSpan.FromSeconds(6),
+            CriticalThreshold = TimeSpan.FromSeconds(3)
         };
         engine.LoadCue(cue, 0, 1, null);
 
         engine.Start();
-        Thread.Sleep(100);
-
+        await Task.Delay(100);
         engine.Pause();
-        var paused = WaitFor(engine, s => s.Status == TimerStatus.Paused);
-        Thread.Sleep(150);
+        var paused = await WaitFor(engine, s => s.Status == TimerStatus.Paused);
+        await Task.Delay(150);
         Assert.Equal(paused.DisplayTime, engine.CurrentSnapshot.DisplayTime);
         Assert.True(paused.DisplayTime < cue.Duration);
         Assert.Equal(CueStateColor.Normal, paused.StateColor);
 
+        // Each threshold is brought 100 ms away, then passed by running time.
         engine.Resume();
-        WaitFor(engine, s => s.StateColor == CueStateColor.Warning);
-        WaitFor(engine, s => s.StateColor == CueStateColor.Critical);
+        engine.SetTime(cue.WarningThreshold + TimeSpan.FromMilliseconds(100));
+        await WaitFor(engine, s => s.StateColor == CueStateColor.Warning);
+        engine.SetTime(cue.CriticalThreshold + TimeSpan.FromMilliseconds(100));
+        await WaitFor(engine, s => s.StateColor == CueStateColor.Critical);
 
         engine.Stop();
-        var stopped = WaitFor(engine, s => s.Status == TimerStatus.Stopped);
-        Thread.Sleep(100);
+        var stopped = await WaitFor(engine, s => s.Status == TimerStatus.Stopped);
+        await Task.Delay(100);
         Assert.Equal(stopped.DisplayTime, engine.CurrentSnapshot.DisplayTime);
-        Assert.True(stopped.DisplayTime <= cue.CriticalThreshold);
-        Assert.True(stopped.DisplayTime > TimeSpan.Zero);
+        Assert.True(stopped.DisplayTime > TimeSpan.Zero && stopped.DisplayTime <= cue.CriticalThreshold);
     }
 }
