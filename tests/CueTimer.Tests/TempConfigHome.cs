@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 // Tests share the process-wide XDG_CONFIG_HOME, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -16,5 +19,18 @@ public sealed class TempConfigHome : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+public static class Loopback
+{
+    /// <summary>A loopback port that nothing listens on at the moment.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }
