@@ -89,7 +89,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
                 stateColor = s.StateColor.ToString(),
                 mode = s.Mode.ToString(),
                 displayTime = s.DisplayTime.ToString(@"hh\:mm\:ss\.ff"),
-                displayTimeSeconds = s.Elapsed.TotalSeconds,
+                displayTimeSeconds = s.DisplayTime.TotalSeconds,
                 cueName = s.CueName,
                 currentCue = s.CurrentCueIndex,
                 totalCues = s.TotalCues,

@@ -39,7 +39,7 @@ public sealed class CueStateHttpServer : ICueStateHttpServer, IDisposable
     /// Overlay HTML template. Served at <c>/</c>, <c>/overlay</c> and <c>/index.html</c> so
     /// OBS / vMix / Resolume Browser Sources can point at this one static document. It polls
     /// <c>/cue</c> at 4 Hz and is usable as a transparent-background Browser Source when
-    /// <c>BackgroundMode</c> is not "solid". Styling tokens such as {{LABEL_SIZE}},
+    /// <c>BackgroundMode</c> is not "color". Styling tokens such as {{LABEL_SIZE}},
     /// {{TIMER_COLOR}}, {{BG}} and {{LABEL_FONT}} are replaced from the settings.
     /// </summary>
     private const string OverlayTemplate = """
@@ -332,8 +332,8 @@ public sealed class CueStateHttpServer : ICueStateHttpServer, IDisposable
         var h   = _settings.Settings.CueState.Html;
 
         // A transparent background is what vMix/OBS/Resolume need for chroma-key-less overlaying.
-        // Only BackgroundMode "solid" uses BackgroundColor; anything else is transparent.
-        var bg  = string.Equals(h.BackgroundMode, "solid", StringComparison.OrdinalIgnoreCase)
+        // Only BackgroundMode "color" uses BackgroundColor; anything else is transparent.
+        var bg  = string.Equals(h.BackgroundMode, "color", StringComparison.OrdinalIgnoreCase)
                     ? h.BackgroundColor
                     : "transparent";
 
