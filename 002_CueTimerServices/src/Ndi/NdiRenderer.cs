@@ -1,28 +1,32 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using CueTimer.Core.Interfaces;
 using CueTimer.Core.Models;
 
 namespace CueTimer.Services.Ndi;
 
 /// <summary>
-/// Rendering logic used by the mock NDI service.
+/// Rendering logic used by the mock NDI service, and the frame renderer of the real one.
 /// Draws the timer, cue name, subtitle, status label, and progress bar
 /// into a BGRA pixel buffer.
 /// </summary>
-public static class NdiRenderer
+public sealed class NdiRenderer : INdiFrameRenderer
 {
+    public byte[] RenderFrame(TimerSnapshot snapshot, OutputSettings settings, int width, int height, bool transparentBackground = false)
+        => Render(snapshot, settings, width, height, transparentBackground);
+
     /// <summary>
     /// This returns width*height*4 BGRA bytes, premultiplied by alpha, e.g. 1920x1080 gives
     /// 8,294,400 bytes. Each call builds fresh WPF objects, so it must run on an STA thread.
     /// </summary>
-    public static byte[] Render(TimerSnapshot snapshot, OutputSettings settings, int width, int height)
+    public static byte[] Render(TimerSnapshot snapshot, OutputSettings settings, int width, int height, bool transparentBackground = false)
     {
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
         {
             // Background
-            var bg = ParseBrush(settings.BackgroundColor);
+            var bg = transparentBackground ? Brushes.Transparent : ParseBrush(settings.BackgroundColor);
             dc.DrawRectangle(bg, null, new Rect(0, 0, width, height));
 
             // Safe area
