@@ -34,3 +34,22 @@ public static class Loopback
         return port;
     }
 }
+
+public static class Poll
+{
+    /// <summary>
+    /// Reads until the condition holds, for up to three seconds. It awaits rather than sleeps, so
+    /// the engine's timers keep the thread pool's few threads.
+    /// </summary>
+    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(3);
+        while (true)
+        {
+            var value = await read();
+            if (condition(value)) return value;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"Still not as expected: {value}");
+            await Task.Delay(20);
+        }
+    }
+}

@@ -5,18 +5,8 @@ namespace CueTimer.Tests;
 
 public class TimerEngineTests
 {
-    // Awaits rather than sleeps, so the engine's timers keep the thread pool's few threads.
-    private static async Task<TimerSnapshot> WaitFor(TimerEngine engine, Func<TimerSnapshot, bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(3);
-        while (DateTime.UtcNow < deadline)
-        {
-            var snapshot = engine.CurrentSnapshot;
-            if (condition(snapshot)) return snapshot;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The engine never published the expected snapshot.");
-    }
+    private static Task<TimerSnapshot> WaitFor(TimerEngine engine, Func<TimerSnapshot, bool> condition)
+        => Poll.Until(() => Task.FromResult(engine.CurrentSnapshot), condition);
 
     [Fact]
     public async Task Countdown_runs_pauses_resumes_stops_and_changes_colour()
