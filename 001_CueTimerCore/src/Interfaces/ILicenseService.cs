@@ -8,7 +8,7 @@ public interface ILicenseService
     LicenseStatus Status { get; }
     Task LoadAsync();
     /// <summary>
-    /// The result carries either an error text or the activated license, depending on Success.
+    /// The result carries the server's or the error's message, and the expiry when Valid.
     /// </summary>
     Task<LicenseValidationResult> ActivateAsync(string key, CancellationToken ct = default);
     Task<bool> RevalidateAsync(CancellationToken ct = default);
