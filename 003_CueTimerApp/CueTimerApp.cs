@@ -77,6 +77,7 @@ public sealed class CueTimerApp : IAsyncDisposable
 
         LoadCurrentCue();
         Rundown.CurrentCueChanged += (_, _) => LoadCurrentCue();
+        Engine.CueReachedZero += (_, cue) => { if (cue.AutoNext && Rundown.GoNext()) Engine.Start(); };
 
         if (settings.Ndi.Enabled && settings.Ndi.AutoStart)
             await Ndi.StartAsync(settings.Ndi, settings.Output);

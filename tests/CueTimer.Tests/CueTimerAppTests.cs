@@ -74,6 +74,16 @@ public class CueTimerAppTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_auto_next_cue_that_reaches_zero_starts_the_next_cue()
+    {
+        await Post("start");
+        await StatusUntil(s => s.GetProperty("status").GetString() == "Running");
+        await Post("set-time", """{"time":"00:00:00.3"}""");
+
+        await StatusUntil(s => s.GetProperty("cueName").GetString() == "Keynote" && s.GetProperty("status").GetString() == "Running");
+    }
+
+    [Fact]
     public async Task A_companion_client_starts_and_pauses_and_receives_the_status()
     {
         using var client = new TcpClient();
