@@ -215,12 +215,17 @@ public sealed class TimerEngine : ITimerEngine
 
         TimerSnapshot snapshot;
         CueStateColor currentColor;
+        bool colorChanged;
 
         lock (_lock)
         {
             // The snapshot is built under the lock so all fields come from one consistent state.
             snapshot = BuildSnapshot();
             currentColor = snapshot.StateColor;
+            // Compared and written under the lock, so LoadCue's reset and an overlapping publish
+            // can't interleave with it.
+            colorChanged = currentColor != _lastStateColor;
+            _lastStateColor = currentColor;
         }
 
         // Written outside the lock, so a reader of CurrentSnapshot may briefly see the previous
@@ -228,11 +233,8 @@ public sealed class TimerEngine : ITimerEngine
         _currentSnapshot = snapshot;
         SnapshotUpdated?.Invoke(this, snapshot);
 
-        // This comparison and write happen outside the lock, while LoadCue resets _lastStateColor
-        // inside it.
-        if (currentColor != _lastStateColor)
+        if (colorChanged)
         {
-            _lastStateColor = currentColor;
             StateColorChanged?.Invoke(this, currentColor);
         }
     }
