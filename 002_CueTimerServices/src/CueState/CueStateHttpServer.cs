@@ -227,9 +227,8 @@ public sealed class CueStateHttpServer : ICueStateHttpServer, IDisposable
             _app.MapGet("/overlay", () => Results.Content(BuildOverlayHtml(), "text/html; charset=utf-8"));
             _app.MapGet("/index.html", () => Results.Content(BuildOverlayHtml(), "text/html; charset=utf-8"));
 
-            _ = Task.Run(() => _app.RunAsync());
-
-            await Task.Delay(300);
+            // StartAsync returns once kestrel is bound, and throws into the catch when it can't bind.
+            await _app.StartAsync();
             IsRunning = true;
 
             _logger.LogInformation(
