@@ -60,10 +60,8 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
             });
 
             RegisterEndpoints(_app);
-            _ = Task.Run(() => _app.RunAsync());
-
-            // Give kestrel a moment to bind
-            await Task.Delay(300);
+            // StartAsync returns once kestrel is bound, and throws when it can't bind.
+            await _app.StartAsync();
             IsRunning = true;
             var ip = GetLanIp();
             StatusMessage = string.IsNullOrEmpty(ip) ? $"API: :{port}" : $"API: http://{ip}:{port}";
@@ -118,6 +116,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
         app.MapPost("/api/set-time", async (HttpContext ctx) =>
         {
             var body = await ReadBody(ctx);
+            if (body is null) return Results.BadRequest(new { ok = false });
             if (body.TryGetValue("time", out var t))
                 Emit("set-time", new Dictionary<string, string> { ["time"] = t });
             return Results.Ok(new { ok = true });
@@ -127,6 +126,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
         app.MapPost("/api/set-message", async (HttpContext ctx) =>
         {
             var body = await ReadBody(ctx);
+            if (body is null) return Results.BadRequest(new { ok = false });
             if (body.TryGetValue("message", out var msg))
                 Emit("set-message", new Dictionary<string, string> { ["message"] = msg });
             return Results.Ok(new { ok = true });
@@ -136,6 +136,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
         app.MapPost("/api/load-cue", async (HttpContext ctx) =>
         {
             var body = await ReadBody(ctx);
+            if (body is null) return Results.BadRequest(new { ok = false });
             if (body.TryGetValue("index", out var idx))
                 Emit("load-cue", new Dictionary<string, string> { ["index"] = idx });
             else if (body.TryGetValue("id", out var id))
@@ -147,6 +148,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
         app.MapPost("/api/output/fullscreen", async (HttpContext ctx) =>
         {
             var body = await ReadBody(ctx);
+            if (body is null) return Results.BadRequest(new { ok = false });
             body.TryGetValue("action", out var action);
             Emit("output-fullscreen", new Dictionary<string, string> { ["action"] = action ?? "toggle" });
             return Results.Ok(new { ok = true });
@@ -160,7 +162,8 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
     private void Emit(string action, Dictionary<string, string>? parameters = null)
         => CommandReceived?.Invoke(this, new ApiCommand { Action = action, Parameters = parameters ?? new() });
 
-    private static async Task<Dictionary<string, string>> ReadBody(HttpContext ctx)
+    /// <summary>The body's top-level properties as strings; null when it is not a JSON object.</summary>
+    private static async Task<Dictionary<string, string>?> ReadBody(HttpContext ctx)
     {
         try
         {
@@ -173,13 +176,15 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
                 dict[prop.Name] = prop.Value.ToString();
             return dict;
         }
-        catch { return new(); }
+        catch { return null; }
     }
 
     public async Task StopAsync()
     {
         if (!IsRunning || _app is null) return;
         await _app.StopAsync();
+        await _app.DisposeAsync();
+        _app = null;
         IsRunning = false;
         StatusMessage = "API: Stopped";
         _logger.LogInformation("HTTP API stopped");
@@ -187,7 +192,7 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
 
     public void Dispose()
     {
-        StopAsync();
+        StopAsync().Wait(1000);
         _app?.DisposeAsync().AsTask().Wait(1000);
     }
 
@@ -211,6 +216,6 @@ public sealed class HttpApiService : IHttpApiService, IDisposable
             }
         }
         catch { /* fall through */ }
-        return "";
+        return null;
     }
 }
