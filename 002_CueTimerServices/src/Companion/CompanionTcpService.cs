@@ -102,6 +102,9 @@ public sealed class CompanionTcpService : ICompanionTcpService, IDisposable
     {
         var buffer = new byte[4096];
         var partial = new StringBuilder();
+        // One decoder per client keeps a multi-byte character that is split across two reads.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
         try
         {
@@ -111,7 +114,7 @@ public sealed class CompanionTcpService : ICompanionTcpService, IDisposable
                 var n = await stream.ReadAsync(buffer, ct);
                 if (n == 0) break;
 
-                partial.Append(Encoding.UTF8.GetString(buffer, 0, n));
+                partial.Append(chars, 0, decoder.GetChars(buffer, 0, n, chars, 0));
                 var all = partial.ToString();
 
                 int delim;
