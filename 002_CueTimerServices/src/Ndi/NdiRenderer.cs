@@ -185,7 +185,7 @@ public sealed class NdiRenderer : INdiFrameRenderer
         // that is in overrun.
         string prefix = neg ? "-" : (snapshot.IsOverrun ? "+" : "");
         if (!settings.ShowSeconds)
-            return $"{prefix}{(int)ts.TotalMinutes:D2}:{ts.Seconds:D2}";
+            return $"{prefix}{(int)ts.TotalMinutes:D2}";
 
         var base_ = ts.TotalHours >= 1
             ? $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}"
