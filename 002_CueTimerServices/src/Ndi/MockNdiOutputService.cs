@@ -73,6 +73,7 @@ public sealed class MockNdiOutputService : INdiOutputService
         {
             if (!IsRunning) return;
             cts = _cts;
+            _cts = null;
             IsRunning = false;
         }
         // Cancel is called outside the lock so the render loop can still take the lock for its
@@ -81,6 +82,7 @@ public sealed class MockNdiOutputService : INdiOutputService
         // The fixed delay gives the loop roughly one frame to notice cancellation, but nothing
         // joins the thread.
         await Task.Delay(200);
+        cts?.Dispose();
         SetStatus("NDI: Stopped");
         _logger.LogInformation("Mock NDI stopped");
     }
@@ -132,8 +134,10 @@ public sealed class MockNdiOutputService : INdiOutputService
                     _logger.LogDebug("Mock NDI render: {Fps:F1} fps", fps);
                 }
             }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
+            catch (Exception ex)
             {
+                // After Stop or Dispose the error ends the loop, as it must not escape the thread.
+                if (ct.IsCancellationRequested) break;
                 _logger.LogError(ex, "Mock NDI render error");
                 ErrorOccurred?.Invoke(this, ex.Message);
             }

@@ -22,7 +22,7 @@ public sealed class RealNdiOutputService : INdiOutputService
     private NdiSettings _ndiSettings = new();
     /// <summary>
     /// This is the native sender handle. It is non-zero only between a successful send_create and
-    /// DestroySender, and it is always swapped under _lock.
+    /// its destruction, and it is always swapped under _lock.
     /// </summary>
     private IntPtr _sendInstance = IntPtr.Zero;
     private bool _ndiInitialized;
@@ -120,20 +120,26 @@ public sealed class RealNdiOutputService : INdiOutputService
     public async Task StopAsync()
     {
         CancellationTokenSource? cts;
+        Thread? renderThread;
+        IntPtr sender;
         lock (_lock)
         {
             if (!IsRunning) return;
             cts = _cts;
+            renderThread = _renderThread;
+            sender = _sendInstance;
             IsRunning = false;
         }
         cts?.Cancel();
-        // The sender is destroyed only after this delay. SendFrame checks the handle under the
-        // lock, so a frame already in flight may still hold an old handle.
-        await Task.Delay(300);
+        // The sender is destroyed only after the render thread has ended, so no frame or status
+        // poll still uses its handle.
+        await Task.Run(() => renderThread?.Join());
 
         lock (_lock)
         {
-            DestroySender();
+            // A start made meanwhile has its own sender, which stays; only this stop's one goes.
+            if (_sendInstance == sender) DestroySender();
+            else NdiInterop.send_destroy(sender);
         }
 
         SetStatus("NDI: Stopped");
@@ -186,15 +192,18 @@ public sealed class RealNdiOutputService : INdiOutputService
                     var fps = _frameCount / (DateTime.UtcNow - _fpsTimer).TotalSeconds;
                     _frameCount = 0;
                     _fpsTimer = DateTime.UtcNow;
-                    // This reads _sendInstance without the lock, and it is polled only every 5 s
-                    // to keep native calls off the per-frame path.
+                    // This reads _sendInstance without the lock; Stop and Dispose destroy it only
+                    // after this thread has ended. It is polled only every 5 s to keep native calls
+                    // off the per-frame path.
                     int conn = NdiInterop.send_get_no_connections(_sendInstance, 0);
                     _logger.LogDebug("NDI: {Fps:F1} fps — {Conn} receiver(s)", fps, conn);
                     SetStatus($"NDI: {ndi.SourceName} — {conn} receiver(s)");
                 }
             }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
+            catch (Exception ex)
             {
+                // After Stop or Dispose the error ends the loop, as it must not escape the thread.
+                if (ct.IsCancellationRequested) break;
                 _logger.LogError(ex, "NDI render/send error");
                 ErrorOccurred?.Invoke(this, ex.Message);
                 // Unlike the mock, this loop has no frame pacing. It relies on clock_video=true
@@ -289,6 +298,8 @@ public sealed class RealNdiOutputService : INdiOutputService
         if (_disposed) return;
         _disposed = true;
         _cts?.Cancel();
+        // The render thread may still be in a native call that uses the sender.
+        _renderThread?.Join();
         _cts?.Dispose();
         lock (_lock) { DestroySender(); }
         if (_ndiInitialized)
