@@ -182,10 +182,9 @@ public sealed class TimerEngine : ITimerEngine
             if (_currentCue.Mode == CueMode.Countdown)
             {
                 var remaining = _currentCue.Duration - totalElapsed;
-                var isRunning = _status == TimerStatus.Running;
 
                 // Fire CueReachedZero exactly once per cue when countdown crosses zero
-                if (!_zeroFired && remaining <= TimeSpan.Zero && isRunning)
+                if (!_zeroFired && remaining <= TimeSpan.Zero)
                 {
                     _zeroFired = true;
                     _zeroReachedAtUtc = DateTime.UtcNow;
@@ -195,7 +194,7 @@ public sealed class TimerEngine : ITimerEngine
                     _ = Task.Run(() => CueReachedZero?.Invoke(this, zeroCue));
                 }
 
-                if (!_currentCue.AllowOverrun && remaining <= TimeSpan.Zero && isRunning)
+                if (!_currentCue.AllowOverrun && remaining <= TimeSpan.Zero)
                 {
                     // Pins elapsed to exactly the duration so the display shows zero rather than a
                     // few milliseconds of overrun.
@@ -286,9 +285,6 @@ public sealed class TimerEngine : ITimerEngine
         }
 
         var stateColor = ComputeStateColor(cue, displayTime, isOverrun);
-        var status = _status == TimerStatus.Running && _status != TimerStatus.Finished
-            ? (isOverrun ? TimerStatus.Running : _status)
-            : _status;
 
         // Cue End Effects
         double progress = ComputeProgress(cue, totalElapsed, isOverrun);
@@ -300,7 +296,7 @@ public sealed class TimerEngine : ITimerEngine
             var sinceZero = (DateTime.UtcNow - _zeroReachedAtUtc.Value).TotalSeconds;
             // End effects last five seconds after zero; a negative difference from a clock change
             // is ignored.
-            if (sinceZero >= 0 && sinceZero < 5.0)
+            if (sinceZero >= 0 && sinceZero < EndEffectSeconds)
             {
                 if (cue.BlinkOnEnd)
                     blinkHidden = (int)(sinceZero * 2) % 2 == 1;
@@ -311,7 +307,7 @@ public sealed class TimerEngine : ITimerEngine
 
         return new TimerSnapshot
         {
-            Status = status,
+            Status = _status,
             StateColor = stateColor,
             Mode = cue.Mode,
             DisplayTime = displayTime,
