@@ -142,8 +142,7 @@ public sealed class MockNdiOutputService : INdiOutputService
                 ErrorOccurred?.Invoke(this, ex.Message);
             }
 
-            var elapsed2 = DateTime.UtcNow - start;
-            var wait = frameTime - elapsed2;
+            var wait = frameTime - (DateTime.UtcNow - start);
             // When a frame overruns its period there is no sleep, so the next frame starts at once
             // and the loop doesn't try to catch up.
             if (wait > TimeSpan.Zero) Thread.Sleep(wait);

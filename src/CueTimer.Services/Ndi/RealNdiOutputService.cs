@@ -110,8 +110,7 @@ public sealed class RealNdiOutputService : INdiOutputService
             IsRunning = true;
         }
 
-        var statusMsg = $"NDI: {_ndiSettings.SourceName} — {_ndiSettings.Width}×{_ndiSettings.Height} @ {_ndiSettings.FrameRate}fps";
-        SetStatus(statusMsg);
+        SetStatus($"NDI: {_ndiSettings.SourceName} — {_ndiSettings.Width}×{_ndiSettings.Height} @ {_ndiSettings.FrameRate}fps");
         _logger.LogInformation("NDI sender started — {W}×{H}@{Fps}fps, source \"{Name}\"",
             _ndiSettings.Width, _ndiSettings.Height, _ndiSettings.FrameRate, _ndiSettings.SourceName);
         return Task.FromResult(true);
@@ -236,7 +235,7 @@ public sealed class RealNdiOutputService : INdiOutputService
                 frame_rate_D       = 1000,
                 picture_aspect_ratio = 0f,
                 frame_format_type  = NdiInterop.frame_format_type_e.frame_format_type_progressive,
-                timecode           = long.MaxValue,
+                timecode           = NdiInterop.send_timecode_synthesize,
                 p_data             = handle.AddrOfPinnedObject(),
                 line_stride_in_bytes = width * 4,
                 p_metadata         = IntPtr.Zero,
