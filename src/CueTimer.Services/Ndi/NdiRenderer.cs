@@ -53,14 +53,14 @@ public sealed class NdiRenderer : INdiFrameRenderer
                 FlowDirection.LeftToRight, typeface, fontSize, timerBrush,
                 VisualTreeHelper.GetDpi(visual).PixelsPerDip);
 
-            double tx = safeX + (safeW - formattedTimer.Width) / 2;
-            double ty = safeY + (safeH - formattedTimer.Height) / 2;
+            double timerX = safeX + (safeW - formattedTimer.Width) / 2;
+            double timerY = safeY + (safeH - formattedTimer.Height) / 2;
 
             // Offset up if cue name shown
             if (settings.ShowCueTitle && !string.IsNullOrEmpty(snapshot.CueName))
-                ty -= formattedTimer.Height * 0.25;
+                timerY -= formattedTimer.Height * 0.25;
 
-            dc.DrawText(formattedTimer, new Point(tx, ty));
+            dc.DrawText(formattedTimer, new Point(timerX, timerY));
 
             // Cue name
             if (settings.ShowCueTitle && !string.IsNullOrEmpty(snapshot.CueName))
@@ -73,11 +73,11 @@ public sealed class NdiRenderer : INdiFrameRenderer
                     FlowDirection.LeftToRight, titleTf, titleSize,
                     ParseBrush(settings.TitleColor),
                     VisualTreeHelper.GetDpi(visual).PixelsPerDip);
-                double tx2 = safeX + (safeW - formattedTitle.Width) / 2;
+                double titleX = safeX + (safeW - formattedTitle.Width) / 2;
                 // The title sits above the already shifted timer, with a 10 px gap that also
                 // scales with height.
-                double ty2 = ty - formattedTitle.Height - 10 * (height / 1080.0);
-                dc.DrawText(formattedTitle, new Point(tx2, ty2));
+                double titleY = timerY - formattedTitle.Height - 10 * (height / 1080.0);
+                dc.DrawText(formattedTitle, new Point(titleX, titleY));
             }
 
             // Subtitle or overlay
@@ -187,12 +187,12 @@ public sealed class NdiRenderer : INdiFrameRenderer
         if (!settings.ShowSeconds)
             return $"{prefix}{(int)ts.TotalMinutes:D2}";
 
-        var base_ = ts.TotalHours >= 1
+        var time = ts.TotalHours >= 1
             ? $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}"
             : $"{ts.Minutes:D2}:{ts.Seconds:D2}";
         // Only tenths are shown, e.g. 750 ms gives ".7".
-        if (settings.ShowMilliseconds) base_ += $".{ts.Milliseconds / 100:D1}";
-        return prefix + base_;
+        if (settings.ShowMilliseconds) time += $".{ts.Milliseconds / 100:D1}";
+        return prefix + time;
     }
 
     private static string GetStatusLabel(TimerSnapshot snapshot)
