@@ -163,7 +163,7 @@ public sealed class CompanionTcpService : ICompanionTcpService, IDisposable
 
     // ── JSON status builder ───────────────────────────────────────────────────
 
-    private static string BuildStatusJson(TimerSnapshot snap, CueTimer.Core.Models.OutputSettings o,
+    private static string BuildStatusJson(TimerSnapshot snap, OutputSettings o,
         bool fullscreen, bool ndi, bool blackout = false)
     {
         var t = snap.DisplayTime;
